@@ -1,0 +1,37 @@
+using System.Collections;
+
+namespace ISRM
+{
+	/// <summary>
+	/// Server add-on base; setting Parent stores the host and then runs Init, so Init can use x.
+	/// </summary>
+	public class module
+	{
+		protected Hashtable DefaultSettings = new Hashtable();
+		protected ISRM x;
+		public Menu moduleMenu;
+		public Hashtable GetSettings(Connection c)
+		{
+			if (c.ControlSettings[this] == null)
+				c.ControlSettings[this] = new Hashtable(DefaultSettings);
+			return (Hashtable)c.ControlSettings[this];
+		}
+		public ISRM Parent
+		{
+			set
+			{
+				x = value;
+				Init();
+			}
+		}
+		public virtual void In(object message)
+		{
+		}
+		public virtual void Init()
+		{
+		}
+		public virtual void Update()
+		{
+		}
+	}
+}
