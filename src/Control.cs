@@ -107,9 +107,6 @@ namespace ISRM
 		}
 	}
 
-	public delegate void ControlDelegate(Control control, Connection connection);
-	public delegate object NameDelegate(SimpleControl control, Connection connection);
-	
 	public abstract class SimpleControl : Control
 	{
 		public ControlDelegate Event;

@@ -40,53 +40,7 @@ namespace ISRM
                     // throws and is reported as a failed connection.
                     isSocket.Connect(host, Convert.ToInt32(port));
                     ISRM isrm = new ISRM(isSocket.Send, password);
-                    // Every handled packet type must be subscribed here; a packet type left out is
-                    // never passed to ISRM.
-                    isSocket.IS_ISIReceived += isrm.In;
-                    isSocket.IS_VERReceived += isrm.In;
-                    isSocket.IS_TINYReceived += isrm.In;
-                    isSocket.IS_SMALLReceived += isrm.In;
-                    isSocket.IS_STAReceived += isrm.In;
-                    isSocket.IS_SCHReceived += isrm.In;
-                    isSocket.IS_SFPReceived += isrm.In;
-                    isSocket.IS_SCCReceived += isrm.In;
-                    isSocket.IS_CPPReceived += isrm.In;
-                    isSocket.IS_ISMReceived += isrm.In;
-                    isSocket.IS_MSOReceived += isrm.In;
-                    isSocket.IS_IIIReceived += isrm.In;
-                    isSocket.IS_MSTReceived += isrm.In;
-                    isSocket.IS_MTCReceived += isrm.In;
-                    isSocket.IS_MODReceived += isrm.In;
-                    isSocket.IS_VTNReceived += isrm.In;
-                    isSocket.IS_RSTReceived += isrm.In;
-                    isSocket.IS_NCNReceived += isrm.In;
-                    isSocket.IS_CNLReceived += isrm.In;
-                    isSocket.IS_CPRReceived += isrm.In;
-                    isSocket.IS_NPLReceived += isrm.In;
-                    isSocket.IS_PLPReceived += isrm.In;
-                    isSocket.IS_PLLReceived += isrm.In;
-                    isSocket.IS_LAPReceived += isrm.In;
-                    isSocket.IS_SPXReceived += isrm.In;
-                    isSocket.IS_PITReceived += isrm.In;
-                    isSocket.IS_PSFReceived += isrm.In;
-                    isSocket.IS_PLAReceived += isrm.In;
-                    isSocket.IS_CCHReceived += isrm.In;
-                    isSocket.IS_PENReceived += isrm.In;
-                    isSocket.IS_TOCReceived += isrm.In;
-                    isSocket.IS_FLGReceived += isrm.In;
-                    isSocket.IS_PFLReceived += isrm.In;
-                    isSocket.IS_FINReceived += isrm.In;
-                    isSocket.IS_RESReceived += isrm.In;
-                    isSocket.IS_REOReceived += isrm.In;
-                    isSocket.IS_NLPReceived += isrm.In;
-                    isSocket.IS_MCIReceived += isrm.In;
-                    isSocket.IS_MSXReceived += isrm.In;
-                    isSocket.IS_MSLReceived += isrm.In;
-                    isSocket.IS_CRSReceived += isrm.In;
-                    isSocket.IS_BFNReceived += isrm.In;
-                    isSocket.IS_BTNReceived += isrm.In;
-                    isSocket.IS_BTCReceived += isrm.In;
-                    isSocket.IS_BTTReceived += isrm.In;
+                    Subscribe(isSocket, isrm);
                     Console.WriteLine("Connection successfull.");
                 }
                 catch (Exception e)
@@ -104,6 +58,57 @@ namespace ISRM
             // connection errors.
             if (isSocket.Connected)
                 isSocket.Disconnect();
+        }
+
+        internal static void Subscribe(IsTcpSocket isSocket, ISRM isrm)
+        {
+            // Every handled packet type must be subscribed here; a packet type left out is
+            // never passed to ISRM.
+            isSocket.IS_ISIReceived += isrm.In;
+            isSocket.IS_VERReceived += isrm.In;
+            isSocket.IS_TINYReceived += isrm.In;
+            isSocket.IS_SMALLReceived += isrm.In;
+            isSocket.IS_STAReceived += isrm.In;
+            isSocket.IS_SCHReceived += isrm.In;
+            isSocket.IS_SFPReceived += isrm.In;
+            isSocket.IS_SCCReceived += isrm.In;
+            isSocket.IS_CPPReceived += isrm.In;
+            isSocket.IS_ISMReceived += isrm.In;
+            isSocket.IS_MSOReceived += isrm.In;
+            isSocket.IS_IIIReceived += isrm.In;
+            isSocket.IS_MSTReceived += isrm.In;
+            isSocket.IS_MTCReceived += isrm.In;
+            isSocket.IS_MODReceived += isrm.In;
+            isSocket.IS_VTNReceived += isrm.In;
+            isSocket.IS_RSTReceived += isrm.In;
+            isSocket.IS_NCNReceived += isrm.In;
+            isSocket.IS_CNLReceived += isrm.In;
+            isSocket.IS_CPRReceived += isrm.In;
+            isSocket.IS_NPLReceived += isrm.In;
+            isSocket.IS_PLPReceived += isrm.In;
+            isSocket.IS_PLLReceived += isrm.In;
+            isSocket.IS_LAPReceived += isrm.In;
+            isSocket.IS_SPXReceived += isrm.In;
+            isSocket.IS_PITReceived += isrm.In;
+            isSocket.IS_PSFReceived += isrm.In;
+            isSocket.IS_PLAReceived += isrm.In;
+            isSocket.IS_CCHReceived += isrm.In;
+            isSocket.IS_PENReceived += isrm.In;
+            isSocket.IS_TOCReceived += isrm.In;
+            isSocket.IS_FLGReceived += isrm.In;
+            isSocket.IS_PFLReceived += isrm.In;
+            isSocket.IS_FINReceived += isrm.In;
+            isSocket.IS_RESReceived += isrm.In;
+            isSocket.IS_REOReceived += isrm.In;
+            isSocket.IS_NLPReceived += isrm.In;
+            isSocket.IS_MCIReceived += isrm.In;
+            isSocket.IS_MSXReceived += isrm.In;
+            isSocket.IS_MSLReceived += isrm.In;
+            isSocket.IS_CRSReceived += isrm.In;
+            isSocket.IS_BFNReceived += isrm.In;
+            isSocket.IS_BTNReceived += isrm.In;
+            isSocket.IS_BTCReceived += isrm.In;
+            isSocket.IS_BTTReceived += isrm.In;
         }
     }
 
