@@ -487,6 +487,8 @@ namespace ISRM
                         Element e = c.ElementList.ID(i.ClickID);
                         if (e.Event != null)
                         {
+                            // The typed text is handed on in the control's settings for this user.
+                            e.C.GetSettings(c)["text"] = i.Text;
                             e.Event(e.C, c);
                         }
                         ScreenDraw();
@@ -516,6 +518,14 @@ namespace ISRM
             if (SConvert.ToBoolean(ConfigurationManager.AppSettings["mod_drag"]))
             {
                 LoadModule(new mod_drag());
+            }
+            if (SConvert.ToBoolean(ConfigurationManager.AppSettings["mod_admin"]))
+            {
+                LoadModule(new mod_admin());
+            }
+            if (SConvert.ToBoolean(ConfigurationManager.AppSettings["mod_nascar"]))
+            {
+                LoadModule(new mod_nascar());
             }
             MainMenu.Add(new Button("mn_cur_lang", new ControlDelegate(ChangeLanguage)));
             Menu about = new Menu("mn_about");

@@ -13,24 +13,25 @@ namespace ISRM
 
         private void AdminRC(Control control, Connection connection)
         {
+            x.Admin_MS(((SimpleControl)control).Name);
         }
 
         private void AdminRCH(Control control, Connection connection)
         {
-            
+            x.Send_MST(((SimpleControl)control).Hidden);
         }
 
         private void AdminRCM(Control control, Connection connection)
         {
-            
+            x.Admin_MS(((SimpleControl)control).Name + " " + control.GetSettings(connection)["text"]);
         }
 
         public override void In(object message)
         {
-            // Any player join, leave or pit change makes the per-driver rows stale, so the whole
-            // user menu is rebuilt from x.Players.
+            // Any player join, leave, pit change or penalty makes the per-driver rows stale, so
+            // the user menu's rows are rebuilt from x.Players.
             if (message is IS_NPL || message is IS_CNL ||
-                message is IS_PLL || message is IS_PLP)
+                message is IS_PLL || message is IS_PLP || message is IS_PEN)
             {
                 UserMenuInit();
             }
@@ -38,11 +39,11 @@ namespace ISRM
 
         public override void Init()
         {
-            UserMenuInit();
-            // UserMenuInit must run first: the UserMenu reference is captured here, and later
-            // rebuilds replace the field without touching this menu.
+            // The admin menu holds this one UserMenu; later rebuilds refill it in place.
+            UserMenu = new Menu("mn_users");
             moduleMenu = new Menu("mn_admin");
             moduleMenu.Add(UserMenu);
+            UserMenuInit();
             moduleMenu.Add(new Button("restart", AdminRC));
             moduleMenu.Add(new Button("qualify", AdminRC));
             moduleMenu.Add(new Button("end", AdminRC));
@@ -52,9 +53,9 @@ namespace ISRM
 
         private void UserMenuInit()
         {
-            // A fresh menu each time, so rows for drivers who left are dropped rather than
-            // patched.
-            UserMenu = new Menu("mn_users");
+            // All rows but the back button at index 0 are dropped, so rows for drivers who left
+            // are dropped rather than patched.
+            UserMenu.RemoveRange(1, UserMenu.Count - 1);
             foreach (Player player in x.Players)
             {
                 Label name;

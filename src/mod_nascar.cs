@@ -199,10 +199,10 @@ namespace ISRM
 					x.Broadcast(new Message("fl_red", IDflag));
 				if (Flag == RaceFlag.Green)
 				{
-					// Green is shown 5 times and then cleared by an empty message with the same
-					// ID.
+					// Green is shown 5 times; the empty message clears the follow lines, since
+					// the field races from here.
 					x.Broadcast(new Message("fl_green", IDflag, 5));
-					x.Broadcast(new Message("", IDflag));
+					x.Broadcast(new Message("", IDfollow));
 				}
 				if (Flag == RaceFlag.Yellow)
 					x.Broadcast(new Message("fl_yellow", IDflag, CautionLap));
