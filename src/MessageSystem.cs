@@ -40,7 +40,7 @@ namespace ISRM
 				}
 				else
 				{
-					list.Insert(index, m);
+					list.Insert(index + 1, m);
 				}
 			}
 		}
