@@ -321,7 +321,6 @@ namespace ISRM
                         {
                             Player end = PlayersPits.ID(i.PLID);
                             Players.Add(end);
-                            Connections.ID(i.UCID).Players.Add(end);
                             PlayersPits.RemoveID(i.PLID);
                         }
                         else
