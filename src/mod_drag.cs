@@ -7,8 +7,8 @@ namespace ISRM
 
 		private System.Collections.Hashtable Tracks = new System.Collections.Hashtable();
 		/// <summary>
-		/// Default equals 1320 ft / 3.28084 ft per metre, about 402.336 m, so it matches the
-		/// Quarter setting before ClickDistance ever runs.
+		/// Default equals 1320 ft / 3.28084 ft per metre, about 402.336 m, the Quarter distance;
+		/// Init sets it from the distance setting.
 		/// </summary>
 		private double Distance = 402.33598712524844;
 		private S<System.Enum> DistanceEnum = new S<System.Enum>(DistanceType.Quarter);
@@ -382,6 +382,8 @@ namespace ISRM
 
 			Light.Value = (LightType)System.Enum.Parse(typeof(LightType), System.Configuration.ConfigurationManager.AppSettings["lights"]);
 			DistanceEnum.Value = (DistanceType)System.Enum.Parse(typeof(DistanceType), System.Configuration.ConfigurationManager.AppSettings["distance"]);
+			// Distance follows the setting; nobody is connected yet to be told of it.
+			ClickDistance(null, null);
 
 			MinPlayers = System.Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["min_players"]);
 			// A heat needs at least two cars, so lower settings are raised to 2.
