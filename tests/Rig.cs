@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Resources;
 using System.Threading;
 using LfsInSimLib.IS_Enums;
 using LfsInSimLib.IS_Packets;
@@ -26,35 +26,45 @@ namespace ISRM.Tests
         public readonly List<object> Sent = new List<object>();
         public ISRM Isrm;
 
-        public Rig(params string[] settings)
+        public Rig(params string[] settings) : this(null, settings)
+        {
+        }
+
+        /// <summary>
+        /// Language is called with each extra language file to write, such as "FR.resx".
+        /// </summary>
+        public Rig(Action<Func<string, ResXResourceWriter>> language, params string[] settings)
         {
             string dir = Path.Combine(Path.GetTempPath(), "isrm-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "Language"));
             File.Copy(Path.Combine(Home, "Language", "EN.resx"), Path.Combine(dir, "Language", "EN.resx"));
             File.Copy(Path.Combine(Home, "Tracks.txt"), Path.Combine(dir, "Tracks.txt"));
             Directory.SetCurrentDirectory(dir);
+            language?.Invoke(name => new ResXResourceWriter(Path.Combine(dir, "Language", name)));
             Settings(settings);
             Isrm = new ISRM(Out, "");
         }
 
         /// <summary>
-        /// Sets the tests' own values (key=value) over the program's App.config.
+        /// Sets the tests' own values (key=value) over the program's App.config, in the settings
+        /// that Mono's ConfigurationManager keeps once it has read the file.
         /// </summary>
         public static void Settings(params string[] settings)
         {
-            NameValueCollection app = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(app, false, null);
+            object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            Configuration config = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(system, null);
+            KeyValueConfigurationCollection app = config.AppSettings.Settings;
             if (defaults == null)
             {
-                defaults = app.AllKeys.ToDictionary(k => k, k => app[k]);
+                defaults = app.AllKeys.ToDictionary(k => k, k => app[k].Value);
             }
             foreach (var d in defaults)
             {
-                app[d.Key] = d.Value;
+                app[d.Key].Value = d.Value;
             }
             foreach (string s in settings)
             {
-                app[s.Split('=')[0]] = s.Split('=')[1];
+                app[s.Split('=')[0]].Value = s.Split('=')[1];
             }
         }
 
@@ -102,8 +112,18 @@ namespace ISRM.Tests
         /// </summary>
         public Element Shown(byte ucid, string text)
         {
-            Isrm.ScreenDraw();
-            return Isrm.Connections.ID(ucid).ElementList.Cast<Element>().FirstOrDefault(e => e.P.Text == text);
+            lock (Isrm)
+            {
+                return Isrm.Connections.ID(ucid).ElementList.Cast<Element>().FirstOrDefault(e => e.P.Text == text);
+            }
+        }
+
+        public string[] Texts(byte ucid)
+        {
+            lock (Isrm)
+            {
+                return Isrm.Connections.ID(ucid).ElementList.Cast<Element>().Select(e => e.P.Text).ToArray();
+            }
         }
 
         public void In(object packet)
@@ -154,6 +174,19 @@ namespace ISRM.Tests
         public void Menu(byte ucid)
         {
             In(new IS_BFN { UCID = ucid, SubT = IS_BFNTypeEnum.BFN_REQUEST });
+        }
+
+        /// <summary>
+        /// Sends the cars' places every 50 ms until the condition holds, for at most the given
+        /// seconds.
+        /// </summary>
+        public bool Drive(double seconds, Func<bool> until, params double[][] cars)
+        {
+            return Within(seconds, () =>
+            {
+                Move(cars);
+                return until();
+            });
         }
 
         /// <summary>
