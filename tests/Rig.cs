@@ -102,11 +102,6 @@ namespace ISRM.Tests
             return All<IS_MTC>().Where(m => m.UCID == ucid).Select(m => m.msg).ToArray();
         }
 
-        public IS_BTN[] Buttons(byte ucid)
-        {
-            return All<IS_BTN>().Where(b => b.UCID == ucid).ToArray();
-        }
-
         /// <summary>
         /// The button of this text that the connection shows now.
         /// </summary>

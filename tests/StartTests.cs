@@ -11,18 +11,6 @@ namespace ISRM.Tests
 {
     public class StartTests
     {
-        static byte[] Packet(NetworkStream s)
-        {
-            int size = s.ReadByte();
-            byte[] data = new byte[size];
-            data[0] = (byte)size;
-            for (int got = 1; got < size;)
-            {
-                got += s.Read(data, got, size - got);
-            }
-            return data;
-        }
-
         static string Text(byte[] data, int offset)
         {
             int end = offset;
@@ -48,7 +36,7 @@ namespace ISRM.Tests
             Program.Subscribe(socket, isrm);
             try
             {
-                byte[] isi = Packet(s);
+                byte[] isi = Wire.Read(s);
                 Assert.Equal(new byte[] { 44, 1, 5, 0 }, isi.Take(4));
                 Assert.Equal(32, isi[6]);
                 Assert.Equal(50, isi[10]);
@@ -56,7 +44,7 @@ namespace ISRM.Tests
                 Assert.Equal("ISRM", Text(isi, 28));
                 foreach (byte subT in new byte[] { 13, 14, 18, 19 })
                 {
-                    Assert.Equal(new byte[] { 4, 3, 5, subT }, Packet(s));
+                    Assert.Equal(new byte[] { 4, 3, 5, subT }, Wire.Read(s));
                 }
                 byte[] ver = new byte[20];
                 ver[0] = 20; ver[1] = 2; ver[2] = 5;
@@ -68,7 +56,7 @@ namespace ISRM.Tests
                 List<string> texts = new List<string>();
                 while (texts.Count < 3)
                 {
-                    byte[] p = Packet(s);
+                    byte[] p = Wire.Read(s);
                     if (p[1] == 45 && p[3] == 7)
                     {
                         texts.Add(Text(p, 12));

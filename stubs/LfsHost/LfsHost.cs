@@ -188,18 +188,9 @@ namespace LfsHost
         {
             try
             {
-                int size;
-                while ((size = stream.ReadByte()) >= 4)
+                byte[] data;
+                while ((data = Wire.Read(stream)) != null)
                 {
-                    byte[] data = new byte[size];
-                    data[0] = (byte)size;
-                    for (int got = 1, n; got < size; got += n)
-                    {
-                        if ((n = stream.Read(data, got, size - got)) <= 0)
-                        {
-                            return;
-                        }
-                    }
                     Print(data);
                 }
             }

@@ -163,7 +163,7 @@ namespace LfsInSimLib
             try
             {
                 byte[] data;
-                while ((data = ReadPacket()) != null)
+                while ((data = Wire.Read(stream)) != null)
                 {
                     // The host's keep-alive, a TINY with SubT 0 and ReqI 0, is answered in kind.
                     if (data[1] == 3 && data[2] == 0 && data[3] == 0)
@@ -179,25 +179,6 @@ namespace LfsInSimLib
             catch (ObjectDisposedException)
             {
             }
-        }
-
-        private byte[] ReadPacket()
-        {
-            int size = stream.ReadByte();
-            if (size < 4)
-            {
-                return null;
-            }
-            byte[] data = new byte[size];
-            data[0] = (byte)size;
-            for (int got = 1, n; got < size; got += n)
-            {
-                if ((n = stream.Read(data, got, size - got)) <= 0)
-                {
-                    return null;
-                }
-            }
-            return data;
         }
     }
 }

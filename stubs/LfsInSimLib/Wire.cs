@@ -2,6 +2,7 @@
 // to and from bytes. The stand-in host uses the same layouts.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using System.Text;
 using LfsInSimLib.IS_Structs;
@@ -158,6 +159,28 @@ namespace LfsInSimLib
                     }
                     return Text.GetString(data, o, end - o);
             }
+        }
+
+        /// <summary>
+        /// Reads one whole packet, or returns null once the link is closed.
+        /// </summary>
+        public static byte[] Read(Stream stream)
+        {
+            int size = stream.ReadByte();
+            if (size < 4)
+            {
+                return null;
+            }
+            byte[] data = new byte[size];
+            data[0] = (byte)size;
+            for (int got = 1, n; got < size; got += n)
+            {
+                if ((n = stream.Read(data, got, size - got)) <= 0)
+                {
+                    return null;
+                }
+            }
+            return data;
         }
 
         /// <summary>
