@@ -155,12 +155,12 @@ namespace ISRM
         public void Broadcast(Message m)
         {
             // ID 0 marks a chat-only message. Any other ID replaces the player's stored message
-            // with that same ID.
+            // with that same ID; each player gets its own copy, so each counts down its own Expire.
             if (m.ID != 0)
             {
                 foreach (Player p in Players)
                 {
-                    p.Messages.Replace(m);
+                    p.Messages.Replace(new Message(m.Text, m.ID, m.Expire, m.Thing));
                 }
             }
             if (m.Text.Length > 0)
