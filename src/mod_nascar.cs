@@ -106,9 +106,11 @@ namespace ISRM
 		}
 		void Log(string s)
 		{
-			System.IO.StreamWriter sr = new System.IO.StreamWriter(new FileStream(@"c:\current.txt", FileMode.Append, FileAccess.Write));
-			sr.WriteLine(s);
-			sr.Close();
+			using (System.IO.StreamWriter sr = new System.IO.StreamWriter(new FileStream(@"c:\current.txt", FileMode.Append, FileAccess.Write)))
+			{
+				sr.WriteLine(s);
+				sr.Close();
+			}
 		}
 		void Report(string s, Connection c)
 		{
@@ -135,6 +137,7 @@ namespace ISRM
 				if (x.Positions.PLID((byte)PosStart[i]) == 0)
 				{
 					PosStart.RemoveAt(i);
+					i--;
 				}
 			}
 			
@@ -157,9 +160,10 @@ namespace ISRM
 					}
 						
 					// Each player is told to follow the car ahead of it in the start order, which
-					// is frozen at the caution.
+					// is frozen at the caution; not yet in that order, or behind a car that has
+					// left, it is told nothing new.
 					int index = PosStart.PLID(p.PLID);
-					if (index != 1)
+					if (index > 1 && x.Players.ID((byte)PosStart[index - 1]) != null)
 					{
 						string pName = x.Players.ID((byte)PosStart[index - 1]).PName;
 						p.Messages.Replace(new Message("fl_behind", IDfollow, pName));

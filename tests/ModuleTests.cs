@@ -91,5 +91,28 @@ namespace ISRM.Tests
             rig.In(new IS_LAP { PLID = 11, LapsDone = 3 });
             Assert.Contains("^7Chequered flag", rig.Chat(2));
         }
+
+        [Fact]
+        public void NascarFollowLinesSkipDriversWhoLeft()
+        {
+            Rig rig = new Rig("show_agreement=no", "mod_drag=no", "mod_admin=no", "mod_nascar=yes").Start();
+            string[] names = { "Ann", "Ben", "Cid", "Dan", "Eve", "Fay", "Gus" };
+            for (byte n = 1; n <= 6; n++)
+            {
+                rig.Connect(n, names[n - 1]);
+                rig.Join((byte)(10 + n), n, names[n - 1]);
+            }
+            rig.Move(Enumerable.Range(1, 6).Select(n => new[] { 10.0 + n, n, 0, 100 - 10 * n, 20 }).ToArray());
+            rig.Race(8);
+            for (byte plid = 12; plid <= 15; plid++)
+            {
+                rig.In(new IS_PLL { PLID = plid });
+            }
+            rig.Move(new[] { 11.0, 1, 0, 90, 20 }, new[] { 16.0, 2, 0, 40, 20 });
+            Assert.Contains(rig.Isrm.Players.ID(16).Messages.list.Cast<Message>(), m => m.Text == "fl_behind" && (string)m.Thing == "Ann");
+            rig.Connect(7, "Gus");
+            rig.Join(17, 7, "Gus");
+            Assert.DoesNotContain("Exception", File.ReadAllText("debug.log"));
+        }
     }
 }
