@@ -13,9 +13,9 @@ namespace ISRM
 		private double Distance = 402.33598712524844;
 		private S<System.Enum> DistanceEnum = new S<System.Enum>(DistanceType.Quarter);
 		/// <summary>
-		/// One ticket per racer, kept in the same order as FullGroup during a drag, or as Group in
-		/// practice. Timing code looks tickets up by that index, so the two lists must change
-		/// together.
+		/// One ticket per racer, kept in the same order as FullGroup during a drag, or in the order
+		/// racers joined Group in practice. Timing code looks tickets up by that index, so the two
+		/// lists must change together.
 		/// </summary>
 		private System.Collections.Generic.List<Ticket> Ti = new System.Collections.Generic.List<Ticket>();
 		/// <summary>
@@ -395,19 +395,21 @@ namespace ISRM
 
 			string LoadString;
 			// OpenOrCreate means a missing file yields an empty table rather than an exception.
-			System.IO.StreamReader ReadTrackFile = new System.IO.StreamReader(new System.IO.FileStream("Tracks.txt", System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Read));
-			while ((LoadString = ReadTrackFile.ReadLine()) != null)
+			using (System.IO.StreamReader ReadTrackFile = new System.IO.StreamReader(new System.IO.FileStream("Tracks.txt", System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Read)))
 			{
-				// Each line is a track name followed by five numbers, separated by apostrophes:
-				// two points of the start line, then the scale/sign factor used in eval. Lines
-				// with fewer fields are ignored.
-				string[] p = LoadString.Split("'".ToCharArray());
-				if (p.Length >= 6)
+				while ((LoadString = ReadTrackFile.ReadLine()) != null)
 				{
-					Tracks.Add(p[0], new double[5] { System.Convert.ToDouble(p[1]), System.Convert.ToDouble(p[2]), System.Convert.ToDouble(p[3]), System.Convert.ToDouble(p[4]), System.Convert.ToDouble(p[5]) });
+					// Each line is a track name followed by five numbers, separated by apostrophes:
+					// two points of the start line, then the scale/sign factor used in eval. Lines
+					// with fewer fields are ignored.
+					string[] p = LoadString.Split("'".ToCharArray());
+					if (p.Length >= 6)
+					{
+						Tracks.Add(p[0], new double[5] { System.Convert.ToDouble(p[1]), System.Convert.ToDouble(p[2]), System.Convert.ToDouble(p[3]), System.Convert.ToDouble(p[4]), System.Convert.ToDouble(p[5]) });
+					}
 				}
+				ReadTrackFile.Close();
 			}
-			ReadTrackFile.Close();
 
 			Top = new Label("", "", TopHidden, 0, 0, 20, 180);
 			x.Screen.Add(Top);
@@ -573,9 +575,9 @@ namespace ISRM
 					if (Group.Contains(connection.Plyr))
 					{
 
-						// Practice tickets are appended in Group order, so Group's index is used
-						// here rather than FullGroup's.
-						int P = Group.IndexOf(connection.Plyr);
+						// A kicked racer keeps its ticket, so the ticket is found by its player
+						// rather than by Group's index.
+						int P = Ti.FindIndex(t => t.P == connection.Plyr);
 
 						Ticket T = Ti[P];
 						if (T.PreStaged && c.Hidden == "P")
@@ -1187,7 +1189,7 @@ namespace ISRM
 			{
 				foreach (Player p in Group)
 				{
-					int Index = Group.IndexOf(p);
+					int Index = Ti.FindIndex(t => t.P == p);
 					Ticket T = Ti[Index];
 
 					if (!T.Staged && IsSafelyStaged(p))

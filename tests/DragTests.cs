@@ -78,6 +78,18 @@ namespace ISRM.Tests
         }
 
         [Fact]
+        public void PracticeJumpStartsAreReadFromEachRacersOwnTicket()
+        {
+            Rig rig = Heat("practice=yes");
+            double[] ann = { 11, 1, -2, -0.4, 0 }, ben = { 12, 2, 2, -0.4, 0 };
+            Assert.True(rig.Drive(15, () => Said(rig, "Get ready!"), ann, ben));
+            ann[3] = 1;
+            Assert.True(rig.Drive(2, () => Said(rig, "Ann jumped the start."), ann, ben));
+            ben[3] = 1;
+            Assert.True(rig.Drive(2, () => Said(rig, "Ben jumped the start."), ann, ben));
+        }
+
+        [Fact]
         public void SettingsCycleAndPitDqDisqualifies()
         {
             Rig rig = Heat("dq_teleport=yes");
