@@ -339,6 +339,17 @@ namespace ISRM
                     if (message is IS_PLL)
                     {
                         IS_PLL i = (IS_PLL)message;
+                        // The driver has left for good: its race-control messages stop, and no
+                        // connection keeps it.
+                        Player gone = Players.ID(i.PLID) ?? PlayersPits.ID(i.PLID);
+                        if (gone != null)
+                        {
+                            gone.Messages.Stop();
+                        }
+                        foreach (Connection c in Connections)
+                        {
+                            c.Players.RemoveID(i.PLID);
+                        }
                         Players.RemoveID(i.PLID);
                         PlayersPits.RemoveID(i.PLID);
                     }

@@ -99,6 +99,13 @@ namespace ISRM
 				}
 			}
 		}
+		/// <summary>
+		/// Stops the showing for good, once its player has left.
+		/// </summary>
+		public void Stop()
+		{
+			timer.Dispose();
+		}
 		void Show(object source, EventArgs e)
 		{
 			if (list.Count > 0)

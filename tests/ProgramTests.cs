@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using LfsInSimLib.IS_Enums;
 using LfsInSimLib.IS_Packets;
 using LfsInSimLib.IS_SubPackets;
@@ -259,6 +260,11 @@ namespace ISRM.Tests
             Assert.Equal(new[] { "a1", "a2", "b1" }, messages.list.Cast<Message>().Select(m => m.Text));
             rig.Isrm.Broadcast(new Message("", 1));
             Assert.Equal(new[] { "b1" }, messages.list.Cast<Message>().Select(m => m.Text));
+            rig.In(new IS_PLL { PLID = 11 });
+            Thread.Sleep(300);
+            rig.Clear();
+            Thread.Sleep(2500);
+            Assert.DoesNotContain("/rcm_ply Ann", rig.Commands());
         }
     }
 }
