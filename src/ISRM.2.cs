@@ -403,9 +403,10 @@ namespace ISRM
         public void LineDown(Control control, Connection connection)
         {
             int l = (int)GetSettings(connection)["line"];
-            // Moves by a whole page, not a single row. There is no upper bound here; the row loop
-            // simply draws nothing once line passes Rows.Count.
+            // Moves by a whole page, not a single row. A page down from the last page is ignored,
+            // as LineUp ignores one from the first.
             l += LineCount;
+            if (l >= Rows.Count) return;
             GetSettings(connection)["line"] = l;
         }
 

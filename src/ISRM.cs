@@ -236,9 +236,12 @@ namespace ISRM
         }
         public byte GetID()
         {
-            // IDs wrap from 255 back to 0 after 256 calls, and 0 is the chat-only ID used by
-            // Broadcast.
+            // IDs wrap from 255 back to 1: 0 is the chat-only ID used by Broadcast.
             MessageIDs++;
+            if (MessageIDs == 0)
+            {
+                MessageIDs++;
+            }
             return (MessageIDs);
         }
         public bool HasModule(string s)
@@ -272,9 +275,7 @@ namespace ISRM
                     {
                         IS_RST i = (IS_RST)message;
                         UpdateTrackInfo(i.RaceLaps, i.QualMins, i.Track, i.Weather, i.Wind);
-                        // NumNodes is passed as the finish node, so ConvertNode measures splits
-                        // from node NumNodes. That is the same as measuring from node 0.
-                        UpdateNodeInfo(i.NumNodes, i.Split1, i.Split2, i.Split3, i.NumNodes);
+                        UpdateNodeInfo(i.NumNodes, i.Split1, i.Split2, i.Split3, i.Finish);
                     }
                     if (message is IS_STA)
                     {
@@ -495,7 +496,8 @@ namespace ISRM
                         IS_BTT i = (IS_BTT)message;
                         Connection c = Connections.ID(i.UCID);
                         Element e = c.ElementList.ID(i.ClickID);
-                        if (e.Event != null)
+                        // As for clicks, text typed into a button that is already gone is ignored.
+                        if (e != null && e.Event != null)
                         {
                             // The typed text is handed on in the control's settings for this user.
                             e.C.GetSettings(c)["text"] = i.Text;

@@ -125,6 +125,7 @@ namespace ISRM
 					if (m.Expire == 0)
 					{
 						list.Remove(m);
+						i--; // the next message has moved into this place
 					}
 				}
 				

@@ -42,6 +42,8 @@ namespace ISRM
 					}
 				}
 			}
+			// LineDown reads the wrapped line count from here.
+			GetSettings(c)["lines"] = lines.Count;
 			for (i = currentline; i < currentline + linecount && i < lines.Count; i++)
 			{
 				ret.Add(new Element(c, lines[i].ToString(), LfsInSimLib.IS_Enums.ButtonStyleFlagsEnum.ISB_LEFT, T + (i - currentline) * LineH, L, LineH, W - ScrollW, this, this));
@@ -63,9 +65,11 @@ namespace ISRM
 		public void LineDown(Control control, Connection connection)
 		{
 			int currentline = (int)GetSettings(connection)["line"];
-			// Scrolls a full page forward with no upper bound, so the start line can pass the end
-			// of the text and leave no lines shown.
-			GetSettings(connection)["line"] = currentline + linecount;
+			// Scrolls a full page forward; as in LineUp, paging past the end is refused.
+			if (currentline + linecount < (int)GetSettings(connection)["lines"])
+			{
+				GetSettings(connection)["line"] = currentline + linecount;
+			}
 		}
 		public void LineUp(Control control, Connection connection)
 		{

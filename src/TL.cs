@@ -122,8 +122,9 @@ namespace ISRM
 			string s;
 			
 			// The margin keeps its sign in the data but is shown as an absolute value. Its unset
-			// value, -10241024 divided by 1000, is below -1000 and falls through to "?".
-			if (num > -1000 && control.Hidden == "dr_margin")
+			// value, -10241024 divided by 1000, is below -1000 and falls through to "?", as does
+			// a margin with no ticket to show.
+			if (ticket != null && num > -1000 && control.Hidden == "dr_margin")
 			{
 				s = string.Format("{0:0.000}", Math.Abs(num));
 			}

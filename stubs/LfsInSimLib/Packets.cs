@@ -78,6 +78,7 @@ namespace LfsInSimLib.IS_Packets
         public byte Weather;
         public WindEnum Wind;
         public ushort NumNodes;
+        public ushort Finish;
         public ushort Split1;
         public ushort Split2;
         public ushort Split3;
