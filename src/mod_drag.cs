@@ -395,7 +395,8 @@ namespace ISRM
 
 			string LoadString;
 			// OpenOrCreate means a missing file yields an empty table rather than an exception.
-			using (System.IO.StreamReader ReadTrackFile = new System.IO.StreamReader(new System.IO.FileStream("Tracks.txt", System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Read)))
+			System.IO.StreamReader ReadTrackFile = new System.IO.StreamReader(new System.IO.FileStream("Tracks.txt", System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Read));
+			try
 			{
 				while ((LoadString = ReadTrackFile.ReadLine()) != null)
 				{
@@ -408,6 +409,9 @@ namespace ISRM
 						Tracks.Add(p[0], new double[5] { System.Convert.ToDouble(p[1]), System.Convert.ToDouble(p[2]), System.Convert.ToDouble(p[3]), System.Convert.ToDouble(p[4]), System.Convert.ToDouble(p[5]) });
 					}
 				}
+			}
+			finally
+			{
 				ReadTrackFile.Close();
 			}
 

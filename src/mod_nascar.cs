@@ -106,9 +106,13 @@ namespace ISRM
 		}
 		void Log(string s)
 		{
-			using (System.IO.StreamWriter sr = new System.IO.StreamWriter(new FileStream(@"c:\current.txt", FileMode.Append, FileAccess.Write)))
+			System.IO.StreamWriter sr = new System.IO.StreamWriter(new FileStream(@"c:\current.txt", FileMode.Append, FileAccess.Write));
+			try
 			{
 				sr.WriteLine(s);
+			}
+			finally
+			{
 				sr.Close();
 			}
 		}
