@@ -375,6 +375,7 @@ namespace ISRM
                         Player p = Connections.ID(i.OldUCID).Players.ID(i.PLID);
                         Connections.ID(i.OldUCID).Players.Remove( p);
                         Connections.ID(i.NewUCID).Players.Add(p);
+                        p.Conn = Connections.ID(i.NewUCID);
                     }
                     if (message is IS_PLP)
                     {

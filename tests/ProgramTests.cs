@@ -38,6 +38,7 @@ namespace ISRM.Tests
             rig.In(new IS_TOC { PLID = 12, OldUCID = 2, NewUCID = 1 });
             Assert.True(x.Connections.ID(1).Players.Contains(ben));
             Assert.False(x.Connections.ID(2).Players.Contains(ben));
+            Assert.Same(x.Connections.ID(1), ben.Conn);
             rig.In(new IS_PLL { PLID = 11 });
             Assert.Null(x.Players.ID(11));
         }
