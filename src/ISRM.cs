@@ -805,16 +805,20 @@ namespace ISRM
         {
             if (str.Length > 0)
             {
-                // The message text is set first, then shown to everyone or to one player by name.
+                // The message text is set first, then shown to everyone or to one player by name,
+                // under the lock, so another driver's message timer can't come in between.
                 // Empty text clears the message instead.
-                Send_MST("/rcm " + str);
-                if (p == null)
+                lock (locker)
                 {
-                    Send_MST("/rcm_all");
-                }
-                else
-                {
-                    Send_MST("/rcm_ply " + p.PName);
+                    Send_MST("/rcm " + str);
+                    if (p == null)
+                    {
+                        Send_MST("/rcm_all");
+                    }
+                    else
+                    {
+                        Send_MST("/rcm_ply " + p.PName);
+                    }
                 }
             }
             else if (p == null)

@@ -266,6 +266,20 @@ namespace ISRM.Tests
             rig.Clear();
             Thread.Sleep(2500);
             Assert.DoesNotContain("/rcm_ply Ann", rig.Commands());
+            // A driver's timer and another sender at once: each text stays with its own driver.
+            rig.Clear();
+            Player ben = rig.Isrm.Players.ID(12);
+            Barrier together = new Barrier(2);
+            Thread timer = new Thread(() => { together.SignalAndWait(); for (int n = 0; n < 20000; n++) rig.Isrm.Send_RCM("Ben", ben); });
+            timer.Start();
+            together.SignalAndWait();
+            for (int n = 0; n < 20000; n++) rig.Isrm.Send_RCM("All", null);
+            timer.Join();
+            sent = rig.Commands();
+            for (int n = 0; n < sent.Length; n += 2)
+            {
+                Assert.Equal(sent[n] == "/rcm Ben" ? "/rcm_ply Ben" : "/rcm_all", sent[n + 1]);
+            }
         }
     }
 }
