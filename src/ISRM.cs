@@ -346,10 +346,7 @@ namespace ISRM
                         if (gone != null)
                         {
                             gone.Messages.Stop();
-                        }
-                        foreach (Connection c in Connections)
-                        {
-                            c.Players.RemoveID(i.PLID);
+                            gone.Conn.Players.Remove(gone);
                         }
                         Players.RemoveID(i.PLID);
                         PlayersPits.RemoveID(i.PLID);
