@@ -13,23 +13,23 @@ namespace ISRM
 
         private void AdminRC(Control control, Connection connection)
         {
-            x.Admin_MS(((SimpleControl)control).Name);
+            Isrm.Admin_MS(((SimpleControl)control).Name);
         }
 
         private void AdminRCH(Control control, Connection connection)
         {
-            x.Send_MST(((SimpleControl)control).Hidden);
+            Isrm.Send_MST(((SimpleControl)control).Hidden);
         }
 
         private void AdminRCM(Control control, Connection connection)
         {
-            x.Admin_MS(((SimpleControl)control).Name + " " + control.GetSettings(connection)["text"]);
+            Isrm.Admin_MS(((SimpleControl)control).Name + " " + control.GetSettings(connection)["text"]);
         }
 
         public override void In(object message)
         {
             // Any player join, leave, pit change or penalty makes the per-driver rows stale, so
-            // the user menu's rows are rebuilt from x.Players.
+            // the user menu's rows are rebuilt from Isrm.Players.
             if (message is IS_NPL || message is IS_CNL ||
                 message is IS_PLL || message is IS_PLP || message is IS_PEN)
             {
@@ -56,7 +56,7 @@ namespace ISRM
             // All rows but the back button at index 0 are dropped, so rows for drivers who left
             // are dropped rather than patched.
             UserMenu.RemoveRange(1, UserMenu.Count - 1);
-            foreach (Player player in x.Players)
+            foreach (Player player in Isrm.Players)
             {
                 Label name;
                 Button dt, sg, sp30, sp45, clear, spectate;

@@ -70,7 +70,7 @@ namespace ISRM
 		/// </summary>
 		private void ClickDistance(Control control, Connection connection)
 		{
-			x.Broadcast(new Message("dr_distance", 0, DistanceEnum.Value));
+			Isrm.Broadcast(new Message("dr_distance", 0, DistanceEnum.Value));
 
 			switch ((DistanceType)DistanceEnum.Value)
 			{
@@ -89,7 +89,7 @@ namespace ISRM
 		private void ClickLight(Control control, Connection connection)
 		{
 			UpdateLight();
-			x.Broadcast(new Message("dr_light", 0, Light.Value));
+			Isrm.Broadcast(new Message("dr_light", 0, Light.Value));
 		}
 
 		/// <summary>
@@ -181,9 +181,9 @@ namespace ISRM
 		/// </summary>
 		private double eval(double X, double Y)
 		{
-			if (x.Track != null && Tracks.ContainsKey(x.Track))
+			if (Isrm.Track != null && Tracks.ContainsKey(Isrm.Track))
 			{
-				double[] coordinates = ((double[])Tracks[x.Track]);
+				double[] coordinates = ((double[])Tracks[Isrm.Track]);
 				double X1 = coordinates[0], Y1 = coordinates[1], X2 = coordinates[2], Y2 = coordinates[3];
 				double m = (Y2 - Y1) / (X2 - X1);
 				return coordinates[4] * (-m * X + Y + (m * X1 - Y1)) / System.Math.Sqrt(System.Math.Pow(m, 2) + 1);
@@ -197,7 +197,7 @@ namespace ISRM
 		/// </summary>
 		private void FinishDrag(Player Winner)
 		{
-			x.Broadcast(new Message("dr_win", 0, Winner.PName));
+			Isrm.Broadcast(new Message("dr_win", 0, Winner.PName));
 
 			Top.Hidden = Winner.PName;
 			Top.Name = "dr_win";
@@ -208,14 +208,14 @@ namespace ISRM
 			S2.Start();
 
 			Tickets.Update(Ti, Winner, Distance);
-			x.Screen.Add(Tickets);
+			Isrm.Screen.Add(Tickets);
 		}
 
 		private void FinishPractice(Player Winner)
 		{
 			if (Group.Count > 1)
 			{
-				x.Broadcast(new Message("dr_win", 0, Winner.PName));
+				Isrm.Broadcast(new Message("dr_win", 0, Winner.PName));
 
 				Top.Hidden = Winner.PName;
 				Top.Name = "dr_win";
@@ -225,7 +225,7 @@ namespace ISRM
 			S2.Start();
 
 			Tickets.Update(Ti, Winner, Distance);
-			x.Screen.Add(Tickets);
+			Isrm.Screen.Add(Tickets);
 		}
 
 		/// <summary>
@@ -234,7 +234,7 @@ namespace ISRM
 		/// </summary>
 		private void FormDrag()
 		{
-			x.Broadcast(new Message("dr_getready", 0));
+			Isrm.Broadcast(new Message("dr_getready", 0));
 			TopRight.Name = "";
 			Status = 2;
 
@@ -243,7 +243,7 @@ namespace ISRM
 
 			UpdateLight();
 
-			x.Screen.Remove(Tickets);
+			Isrm.Screen.Remove(Tickets);
 
 			// Players are collected first because Kick removes them from Group, which is still
 			// being enumerated.
@@ -266,7 +266,7 @@ namespace ISRM
 
 		private void FormPractice()
 		{
-			x.Broadcast(new Message("dr_getready", 0));
+			Isrm.Broadcast(new Message("dr_getready", 0));
 			TopRight.Name = "";
 			Status = 12;
 
@@ -275,7 +275,7 @@ namespace ISRM
 
 			UpdateLight();
 
-			x.Screen.Remove(Tickets);
+			Isrm.Screen.Remove(Tickets);
 
 			System.Collections.ArrayList nostart = new System.Collections.ArrayList();
 			foreach (Player p in Group)
@@ -311,9 +311,9 @@ namespace ISRM
 				LfsInSimLib.IS_Packets.IS_NPL Npl = (LfsInSimLib.IS_Packets.IS_NPL)message;
 				// Character 160 is sent as the race-control message, replacing whatever text was
 				// shown before.
-				x.Send_RCM(System.Convert.ToChar(160).ToString(), x.Players.ID(Npl.PLID));
+				Isrm.Send_RCM(System.Convert.ToChar(160).ToString(), Isrm.Players.ID(Npl.PLID));
 
-				if (x.Players.Count == 1)
+				if (Isrm.Players.Count == 1)
 				{
 					Clear();
 					Practice = true;
@@ -327,7 +327,7 @@ namespace ISRM
 				Kick(Pll.PLID, null);
 
 				// Status 1 to 4 is a drag in progress. Once nobody is left, it returns to idle.
-				if (Status > 0 && Status < 5 && x.Players.Count == 0)
+				if (Status > 0 && Status < 5 && Isrm.Players.Count == 0)
 				{
 					StopDrag("");
 				}
@@ -342,7 +342,7 @@ namespace ISRM
 					if (Status > 0 && Status < 5)
 					{
 						Kick(Plp.PLID, new Message("dr_dq", 0));
-						if (x.Players.Count == 0)
+						if (Isrm.Players.Count == 0)
 						{
 							StopDrag("");
 						}
@@ -358,15 +358,15 @@ namespace ISRM
 
 			if (message is LfsInSimLib.IS_Packets.IS_RST)
 			{
-				x.Send_RCM(System.Convert.ToChar(160).ToString());
+				Isrm.Send_RCM(System.Convert.ToChar(160).ToString());
 
-				if (x.Players.Count > 0)
+				if (Isrm.Players.Count > 0)
 				{
 					Clear();
 
-					NextParts.AddRange(x.Players);
+					NextParts.AddRange(Isrm.Players);
 
-					Practice = PracticeFlag.isTrue || (x.Players.Count < MinPlayers);
+					Practice = PracticeFlag.isTrue || (Isrm.Players.Count < MinPlayers);
 
 					Continue();
 				}
@@ -416,22 +416,22 @@ namespace ISRM
 			}
 
 			Top = new Label("", "", TopHidden, 0, 0, 20, 180);
-			x.Screen.Add(Top);
+			Isrm.Screen.Add(Top);
 
 			TopRight = new Label("", 0, 180, 20, 20);
-			x.Screen.Add(TopRight);
+			Isrm.Screen.Add(TopRight);
 
-			x.Admin_MS("laps 0");
+			Isrm.Admin_MS("laps 0");
 
 			Lights = new SL(40, 160, PracticeOverride);
-			x.Screen.Add(Lights);
+			Isrm.Screen.Add(Lights);
 
 			Tickets = new TL(20, 0);
 
 			Menu TopMenu = new Menu("dr_top");
 			TopMenu.Add(new ListBox(PersonalBest, new string[] { "mn_name", "dr_et", "dr_rt", "dr_mph" }, new int[] { 30, 12, 12, 12 }
 				, true, 10, 10, 10, 0, 0));
-			x.MainMenu.Add(TopMenu);
+			Isrm.MainMenu.Add(TopMenu);
 
 			moduleMenu = new Menu("dr_settings");
 			moduleMenu.Draw = Control.IsAdmin;
@@ -469,9 +469,9 @@ namespace ISRM
 			//   InsideCircle = Sqrt((Distance from XY player)^2 - (distancecovered^2))
 			//   IsInside = InsideCircle < OriginalHypotenuse + 3
 
-			if ((x.Track != null) && (Tracks.ContainsKey(x.Track)))
+			if ((Isrm.Track != null) && (Tracks.ContainsKey(Isrm.Track)))
 			{
-				double[] Start = (double[])(Tracks[x.Track]);
+				double[] Start = (double[])(Tracks[Isrm.Track]);
 				// Half the start-line length in metres. A car may be up to 3 m beyond the end of
 				// the line and still count as in the lane.
 				double OriginalHypotenuse = dist(Start[0], Start[1], ((Start[0] + Start[2]) / 2), ((Start[1] + Start[3]) / 2)) / UinM;
@@ -552,7 +552,7 @@ namespace ISRM
 			if (player != null && m != null && m.Text.Length > 0)
 			{
 				m.Thing = player.PName;
-				x.Broadcast(m);
+				Isrm.Broadcast(m);
 			}
 
 			foreach (Ticket T in Ti)
@@ -748,7 +748,7 @@ namespace ISRM
 			TopRight.Name = "";
 			Lights.TurnOff();
 
-			x.ScreenDraw();
+			Isrm.ScreenDraw();
 			S3.Start();
 		}
 
@@ -765,7 +765,7 @@ namespace ISRM
 			TopRight.Name = "";
 			Lights.TurnOff();
 
-			x.ScreenDraw();
+			Isrm.ScreenDraw();
 			S3.Start();
 			Seconds = AutoRestartTime;
 		}
@@ -824,7 +824,7 @@ namespace ISRM
 
 						Lights.red[P] = true;
 						Lights.Refresh();
-						x.ScreenDraw();
+						Isrm.ScreenDraw();
 					}
 				}
 
@@ -833,7 +833,7 @@ namespace ISRM
 				{
 					Lights.red[2] = true;
 					Lights.Refresh();
-					x.ScreenDraw();
+					Isrm.ScreenDraw();
 				}
 
 				if (Group.Count == 0)
@@ -889,7 +889,7 @@ namespace ISRM
 							Lights.Refresh();
 						}
 
-						x.ScreenDraw();
+						Isrm.ScreenDraw();
 					}
 
 					if (GoForDrag)
@@ -959,11 +959,11 @@ namespace ISRM
 					Lights.Refresh();
 					StartDrag();
 				}
-				x.ScreenDraw();
+				Isrm.ScreenDraw();
 
 				foreach (Player p in Group)
 				{
-					x.Connections.HighPriority(p.Conn);
+					Isrm.Connections.HighPriority(p.Conn);
 				}
 			}
 
@@ -1030,7 +1030,7 @@ namespace ISRM
 					{
 						ticket.Time = S.Interval - TimeOffset(p, Distance);
 						ticket.MPH = p.Speed / UinMS * MPHinMS;
-						x.Send_MTC(new Message("dr_finish", 0), p.Conn);
+						Isrm.Send_MTC(new Message("dr_finish", 0), p.Conn);
 
 						// Each finish is appended to the table and to PB.txt. The table is
 						// re-sorted on the elapsed-time column.
@@ -1068,7 +1068,7 @@ namespace ISRM
 			if (Status == 3)
 			{
 				if (AutoSpec.isTrue)
-					foreach (Player p in x.Players)
+					foreach (Player p in Isrm.Players)
 					{
 						if (!FullGroup.Contains(p))
 						{
@@ -1076,7 +1076,7 @@ namespace ISRM
 							// finish is sent to spectate.
 							if (SDist(p) > 0 && SDist(p) < Distance && IsInside(p))
 							{
-								x.Admin_MS("spec " + p.PName);
+								Isrm.Admin_MS("spec " + p.PName);
 							}
 						}
 					}
@@ -1133,16 +1133,16 @@ namespace ISRM
 					// Stop drag
 					StopDrag("");
 
-					if (x.Players.Count >= MinPlayers)
+					if (Isrm.Players.Count >= MinPlayers)
 					{
-						x.Admin_MS("restart");
+						Isrm.Admin_MS("restart");
 					}
 				}
 			}
 
 			if (Status == 11)
 			{
-				foreach (Player p in x.Players)
+				foreach (Player p in Isrm.Players)
 				{
 					// In practice, anyone pre-staged or staged joins the run. S starts counting
 					// when they join, and leaving the stage area drops them along with their
@@ -1260,11 +1260,11 @@ namespace ISRM
 					Lights.Refresh();
 					StartPractice();
 				}
-				x.ScreenDraw();
+				Isrm.ScreenDraw();
 
 				foreach (Player p in Group)
 				{
-					x.Connections.HighPriority(p.Conn);
+					Isrm.Connections.HighPriority(p.Conn);
 				}
 			}
 
@@ -1326,7 +1326,7 @@ namespace ISRM
 					{
 						ticket.Time = S.Interval - TimeOffset(p, Distance);
 						ticket.MPH = p.Speed / UinMS * MPHinMS;
-						x.Send_MTC(new Message("dr_finish", 0), p.Conn);
+						Isrm.Send_MTC(new Message("dr_finish", 0), p.Conn);
 
 						string[] PersonalBestTemp = new string[] { ticket.P.PName, string.Format("{0:0.000}", ticket.Time / 1000), string.Format("{0:0.000}", +ticket.RT / 1000), string.Format("{0:0.0}", ticket.MPH) };
 						PersonalBest.Add(PersonalBestTemp);

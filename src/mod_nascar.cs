@@ -60,7 +60,7 @@ namespace ISRM
 		{
 			// A race restart brings back the warmup flag.
 			if (message is LfsInSimLib.IS_Packets.IS_RST)
-				if (x.Session == SessionType.Race)
+				if (Isrm.Session == SessionType.Race)
 					UpdateFlag(RaceFlag.Warmup);
 			
 			if (message is LfsInSimLib.IS_Packets.IS_REO)
@@ -76,8 +76,8 @@ namespace ISRM
 			
 			// When the last player leaves a race, the flag resets to warmup.
 			if (message is LfsInSimLib.IS_Packets.IS_PLL || message is LfsInSimLib.IS_Packets.IS_PLP)
-				if (x.Players.Count == 0)
-					if (x.Session == SessionType.Race)
+				if (Isrm.Players.Count == 0)
+					if (Isrm.Session == SessionType.Race)
 						UpdateFlag(RaceFlag.Warmup);
 			
 			if (message is LfsInSimLib.IS_Packets.IS_LAP)
@@ -85,24 +85,24 @@ namespace ISRM
 				LfsInSimLib.IS_Packets.IS_LAP lap = (LfsInSimLib.IS_Packets.IS_LAP)message;
 				
 				// Only the leader's laps move the flag on; a white flag shows with one lap to go.
-				if (x.Positions.PLID(lap.PLID) == 1 && x.Session == SessionType.Race)
+				if (Isrm.Positions.PLID(lap.PLID) == 1 && Isrm.Session == SessionType.Race)
 				{
-					if (x.LapsDone == 1)
+					if (Isrm.LapsDone == 1)
 						UpdateFlag(RaceFlag.Green);
-					if (x.LapsDone == CautionLap && Flag == RaceFlag.Yellow)
+					if (Isrm.LapsDone == CautionLap && Flag == RaceFlag.Yellow)
 						UpdateFlag(RaceFlag.Green);
-					if (x.LapsDone == x.Laps - 1)
+					if (Isrm.LapsDone == Isrm.Laps - 1)
 						UpdateFlag(RaceFlag.White);
-					if (x.LapsDone == x.Laps)
+					if (Isrm.LapsDone == Isrm.Laps)
 						UpdateFlag(RaceFlag.Chequered);
 				}
 			}
 		}
 		public override void Init()
 		{
-			IDadmin = x.GetID();
-			IDflag = x.GetID();
-			IDfollow = x.GetID();
+			IDadmin = Isrm.GetID();
+			IDflag = Isrm.GetID();
+			IDfollow = Isrm.GetID();
 		}
 		void Log(string s)
 		{
@@ -138,26 +138,26 @@ namespace ISRM
 		{
 			for (int i = 1; i < PosStart.Count; i++)
 			{
-				if (x.Positions.PLID((byte)PosStart[i]) == 0)
+				if (Isrm.Positions.PLID((byte)PosStart[i]) == 0)
 				{
 					PosStart.RemoveAt(i);
 					i--;
 				}
 			}
 			
-			for (int i = 1; i < x.Positions.Count; i++)
+			for (int i = 1; i < Isrm.Positions.Count; i++)
 			{
-				if (PosStart.PLID((byte)x.Positions[i]) == 0)
+				if (PosStart.PLID((byte)Isrm.Positions[i]) == 0)
 				{
-					PosStart.Add(x.Positions[i]);
+					PosStart.Add(Isrm.Positions[i]);
 				}
 			}
 			
-			foreach (Player p in x.Players)
+			foreach (Player p in Isrm.Players)
 			{
 				if (Flag == RaceFlag.Warmup || Flag == RaceFlag.Yellow)
 				{
-					if (x.Positions.PLID(p.PLID) == 1)
+					if (Isrm.Positions.PLID(p.PLID) == 1)
 					{
 						p.Messages.Replace(new Message("fl_leader", IDfollow));
 						p.Messages.Add(new Message("fl_speed", IDfollow, Pace));
@@ -167,9 +167,9 @@ namespace ISRM
 					// is frozen at the caution; not yet in that order, or behind a car that has
 					// left, it is told nothing new.
 					int index = PosStart.PLID(p.PLID);
-					if (index > 1 && x.Players.ID((byte)PosStart[index - 1]) != null)
+					if (index > 1 && Isrm.Players.ID((byte)PosStart[index - 1]) != null)
 					{
-						string pName = x.Players.ID((byte)PosStart[index - 1]).PName;
+						string pName = Isrm.Players.ID((byte)PosStart[index - 1]).PName;
 						p.Messages.Replace(new Message("fl_behind", IDfollow, pName));
 					}
 				}
@@ -185,11 +185,11 @@ namespace ISRM
 			
 			if (flag == RaceFlag.Yellow)
 			{
-				if (Flag == 0 && x.LapsDone + 2 < x.Laps)
+				if (Flag == 0 && Isrm.LapsDone + 2 < Isrm.Laps)
 				{
-					CautionLap = x.LapsDone + 2;
+					CautionLap = Isrm.LapsDone + 2;
 					Flag = RaceFlag.Yellow;
-					PosStart = new PosList(x.Positions);
+					PosStart = new PosList(Isrm.Positions);
 					change = true;
 				}
 			}
@@ -202,22 +202,22 @@ namespace ISRM
 			if (change)
 			{
 				if (Flag == RaceFlag.Warmup)
-					x.Broadcast(new Message("fl_warmup", IDflag));
+					Isrm.Broadcast(new Message("fl_warmup", IDflag));
 				if (Flag == RaceFlag.Red)
-					x.Broadcast(new Message("fl_red", IDflag));
+					Isrm.Broadcast(new Message("fl_red", IDflag));
 				if (Flag == RaceFlag.Green)
 				{
 					// Green is shown 5 times; the empty message clears the follow lines, since
 					// the field races from here.
-					x.Broadcast(new Message("fl_green", IDflag, 5));
-					x.Broadcast(new Message("", IDfollow));
+					Isrm.Broadcast(new Message("fl_green", IDflag, 5));
+					Isrm.Broadcast(new Message("", IDfollow));
 				}
 				if (Flag == RaceFlag.Yellow)
-					x.Broadcast(new Message("fl_yellow", IDflag, CautionLap));
+					Isrm.Broadcast(new Message("fl_yellow", IDflag, CautionLap));
 				if (Flag == RaceFlag.White)
-					x.Broadcast(new Message("fl_white", IDflag));
+					Isrm.Broadcast(new Message("fl_white", IDflag));
 				if (Flag == RaceFlag.Chequered)
-					x.Broadcast(new Message("fl_checkers", IDflag));
+					Isrm.Broadcast(new Message("fl_checkers", IDflag));
 			}
 			
 			AutoLog(Flag.ToString());

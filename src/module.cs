@@ -3,12 +3,13 @@ using System.Collections;
 namespace ISRM
 {
 	/// <summary>
-	/// Server add-on base; setting Parent stores the host and then runs Init, so Init can use x.
+	/// Server add-on base; setting Parent stores the ISRM that loads it and then runs Init, so
+	/// Init can use Isrm.
 	/// </summary>
 	public class module
 	{
 		protected Hashtable DefaultSettings = new Hashtable();
-		protected ISRM x;
+		protected ISRM Isrm;
 		public Menu moduleMenu;
 		public Hashtable GetSettings(Connection c)
 		{
@@ -20,7 +21,7 @@ namespace ISRM
 		{
 			set
 			{
-				x = value;
+				Isrm = value;
 				Init();
 			}
 		}
