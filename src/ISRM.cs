@@ -39,9 +39,9 @@ namespace ISRM
         private SBool VotingFlag = new SBool(false);
         private int AgreementTime;
         private Cancellor Agreement;
-        private Bunch LS = new Bunch();
+        private Bunch LanguagePicker = new Bunch();
         private OutDelegate Out;
-        private System.Timers.Timer DingDong = new System.Timers.Timer(200);
+        private System.Timers.Timer RedrawTimer = new System.Timers.Timer(200);
         private object locker = new object();
         private ushort Finish;
         private ushort Split1;
@@ -120,7 +120,7 @@ namespace ISRM
                 // Picker buttons are stacked 15 units apart from 60, so with three languages they
                 // sit at 60, 75 and 90.
                 Button b = new Button(l.FullName, new ControlDelegate(this.LangClick), 60 + h * 15, 70, 15, 50);
-                LS.List.Add(b);
+                LanguagePicker.List.Add(b);
             }
             MainMenu = new Menu("mn_menu");
             Menu options = new Menu("mn_options");
@@ -296,7 +296,7 @@ namespace ISRM
                             // goes straight to the agreement step.
                             if (Languages.Count > 1)
                             {
-                                add.Screen.Add(LS);
+                                add.Screen.Add(LanguagePicker);
                             }
                             else
                             {
@@ -523,8 +523,8 @@ namespace ISRM
             StreamWriter SW = new StreamWriter(new FileStream("debug.log", FileMode.Append, FileAccess.Write));
             SW.WriteLine(String.Format("***Launch@{0}***",DateTime.Now));
             SW.Close();
-            DingDong.Elapsed += new ElapsedEventHandler(Tick);
-            DingDong.Start();
+            RedrawTimer.Elapsed += new ElapsedEventHandler(Tick);
+            RedrawTimer.Start();
             if (SConvert.ToBoolean(ConfigurationManager.AppSettings["mod_drag"]))
             {
                 LoadModule(new mod_drag());
@@ -570,7 +570,7 @@ namespace ISRM
                     }
                 }
                 Send_MTC(new Message("mn_welcome", 0, c.PName), c);
-                c.Screen.Remove(LS);
+                c.Screen.Remove(LanguagePicker);
             }
             if (ShowAgreement.isTrue)
             {
