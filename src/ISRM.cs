@@ -107,7 +107,7 @@ namespace ISRM
                 }
                 // Each language file must define mn_cur_lang, since it labels that language's
                 // picker button.
-                add.FullName = (string)add[("mn_cur_lang")];
+                add.FullName = (string)add["mn_cur_lang"];
                 Languages.Add(add);
             }
             // The default language is moved to index 0 so it gets the first picker button and
@@ -440,11 +440,9 @@ namespace ISRM
                         // cancelled while voting is off.
                         if ((i.Action == VoteEnum.VOTE_RESTART) && (VotingFlag.isTrue == false) && (Connections.ID(i.UCID).Admin == false))
                         {
-                            IS_TINY sss;
-                            IS_TINY ss = new IS_TINY();
-                            ss.SubT = IS_TINYTypeEnum.TINY_VTC;
-                            sss = ss;
-                            Out.Invoke(sss);
+                            IS_TINY tiny = new IS_TINY();
+                            tiny.SubT = IS_TINYTypeEnum.TINY_VTC;
+                            Out.Invoke(tiny);
                         }
                     }
                     if (message is IS_TINY)
@@ -594,13 +592,13 @@ namespace ISRM
             }
             // Looks the key up in the user's language, then in the default language. A string
             // found in neither is used as a format string itself.
-            if (l[(s)] != null)
+            if (l[s] != null)
             {
-                s = (string)l[(s)];
+                s = (string)l[s];
             }
-            else if (DefaultLanguage[(s)] != null)
+            else if (DefaultLanguage[s] != null)
             {
-                s = (string)DefaultLanguage[(s)];
+                s = (string)DefaultLanguage[s];
             }
             // String.Format throws if the text has placeholders above {0}.
             return (String.Format(s, o));
@@ -617,11 +615,10 @@ namespace ISRM
                     Remove.Add(aControl);
                 }
             }
-            foreach (object rr in Remove)
+            foreach (Control aControl in Remove)
             {
-                Control g = (Control)rr;
-                Screen.Remove(g);
-                g.Created = DateTime.MaxValue;
+                Screen.Remove(aControl);
+                aControl.Created = DateTime.MaxValue;
             }
             foreach (Connection c in Connections)
             {
@@ -634,13 +631,11 @@ namespace ISRM
             // and can be called directly.
             lock (this)
             {
-                ArrayList AEs = new ArrayList();
-                Control iC;
+                ArrayList AEs;
                 eList UseThisList = new eList();
                 foreach (Control a in Screen)
                 {
-                    iC = a;
-                    AEs = iC.GetElements(connection);
+                    AEs = a.GetElements(connection);
                     foreach (Element e in AEs)
                     {
                         UseThisList.Add(e);
@@ -648,8 +643,7 @@ namespace ISRM
                 }
                 foreach (Control a in connection.Screen)
                 {
-                    iC = a;
-                    AEs = iC.GetElements(connection);
+                    AEs = a.GetElements(connection);
                     foreach (Element e in AEs)
                     {
                         UseThisList.Add(e);
@@ -673,10 +667,9 @@ namespace ISRM
                 {
                     foreach (Control contr in connection.CurrentMenu)
                     {
-                        iC = contr;
-                        if (iC.Draw(connection))
+                        if (contr.Draw(connection))
                         {
-                            AEs = iC.GetElements(connection, t, l);
+                            AEs = contr.GetElements(connection, t, l);
                             foreach (Element e in AEs)
                             {
                                 if (e != null)
@@ -684,38 +677,35 @@ namespace ISRM
                                     UseThisList.Add(e);
                                 }
                             }
-                            t += iC.T;
-                            l += iC.L;
+                            t += contr.T;
+                            l += contr.L;
                         }
                     }
                 }
                 ArrayList check;
-                Element RE;
                 foreach (Element e in UseThisList)
                 {
                     check = new ArrayList();
                     foreach (Element u in connection.ElementList)
                     {
-                        RE = u;
                         // A button identical to one already shown takes over its ClickID and is
                         // not sent again; this stops the buttons flickering on every 200 ms tick.
-                        if (eList.ButtonsEqual(e.P, RE.P))
+                        if (eList.ButtonsEqual(e.P, u.P))
                         {
-                            e.P.ClickID = RE.P.ClickID;
-                            check.Add(RE);
+                            e.P.ClickID = u.P.ClickID;
+                            check.Add(u);
                         }
                     }
                     foreach (Element u in check)
                     {
-                        RE = u;
-                        connection.ElementList.Remove(RE);
+                        connection.ElementList.Remove(u);
                     }
                 }
                 foreach (Element e in UseThisList)
                 {
                     // 255 means the button has not been sent yet. Only these get a fresh ID and
                     // are sent.
-                    if (e.P.ClickID == (byte)255)
+                    if (e.P.ClickID == 255)
                     {
                         e.P.ClickID = UseThisList.IssueId();
                         Out.Invoke(e.P);
@@ -946,7 +936,7 @@ namespace ISRM
             // time means qualifying, and anything else is practice.
             if (laps.Laps > 0)
             {
-                Laps = (int)laps.Laps;
+                Laps = laps.Laps;
                 Session = SessionType.Race;
 				LapsDone = 0;
             }

@@ -212,7 +212,7 @@ namespace ISRM
         /// </summary>
         public byte IssueId()
         {
-            byte i = (byte)0;
+            byte i = 0;
             while (HasID(i))
                 i++;
             return i;

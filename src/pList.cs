@@ -14,7 +14,7 @@ namespace ISRM
             foreach (Player p in this)
             {
                 // Compared by reference, not by value equality.
-                if ((object)p.Conn == (object)c)
+                if (p.Conn == c)
                 {
                     return p;
                 }
@@ -38,22 +38,19 @@ namespace ISRM
         public void RemoveID(byte id)
         {
             ArrayList _rList = new ArrayList();
-            Player _player;
 
             // Matches are collected first because removing while enumerating the list would throw.
-            foreach (object o in this)
+            foreach (Player player in this)
             {
-                _player = (Player)o;
-                if (_player.PLID == id)
+                if (player.PLID == id)
                 {
-                    _rList.Add(_player);
+                    _rList.Add(player);
                 }
             }
 
-            foreach (object o in _rList)
+            foreach (Player player in _rList)
             {
-                _player = (Player)o;
-                Remove(_player);
+                Remove(player);
             }
         }
     }
