@@ -10,7 +10,7 @@ namespace ISRM
 		/// Default equals 1320 ft / 3.28084 ft per metre, about 402.336 m, the Quarter distance;
 		/// Init sets it from the distance setting.
 		/// </summary>
-		private double Distance = 402.33598712524844;
+		private double Distance = (1320 / FTinM);
 		private S<System.Enum> DistanceEnum = new S<System.Enum>(DistanceType.Quarter);
 		/// <summary>
 		/// One ticket per racer, kept in the same order as FullGroup during a drag, or in the order

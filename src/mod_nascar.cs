@@ -176,7 +176,7 @@ namespace ISRM
 			}
 		}
 		/// <summary>
-		/// A yellow is taken only when the flag is 0 and at least three laps remain. It ends two
+		/// A yellow is taken only when the flag is green and at least three laps remain. It ends two
 		/// laps later, for example a yellow on lap 5 turns green on lap 7.
 		/// </summary>
 		void UpdateFlag(RaceFlag flag)
@@ -185,7 +185,7 @@ namespace ISRM
 			
 			if (flag == RaceFlag.Yellow)
 			{
-				if (Flag == 0 && Isrm.LapsDone + 2 < Isrm.Laps)
+				if (Flag == RaceFlag.Green && Isrm.LapsDone + 2 < Isrm.Laps)
 				{
 					CautionLap = Isrm.LapsDone + 2;
 					Flag = RaceFlag.Yellow;
