@@ -6,7 +6,6 @@ using LfsInSimLib.IS_Structs;
 
 namespace ISRM
 {
-    //Module - mod_admin
     public class mod_admin : module
     {
         private Menu UserMenu;
